@@ -1,0 +1,238 @@
+using System.Text.Json;
+using MiteRa.Client;
+using Font = System.Drawing.Font;
+using Size = System.Drawing.Size;
+using Point = System.Drawing.Point;
+using Color = System.Drawing.Color;
+
+namespace MiteRa.Desktop;
+
+/// <summary>ERP contact table; import from purchases.</summary>
+public sealed partial class MainForm : Form
+{
+    private sealed partial class cp
+    {
+        internal async void InsertPlaceholder(string text)
+        {
+            // When the subject box was the last one in use, the text replaces its current
+            // selection and focus goes back to it. Otherwise the text goes into the editor.
+            if (aih._subjectLast)
+            {
+                aih._subject.SelectedText = text;
+                aih._subject.Focus();
+                return;
+            }
+
+            await aih.Run(() => aih._editor.InsertTextAsync(text));
+        }
+
+        internal async void OnShowTemplates(object? sender, EventArgs e)
+        {
+            await aih.Run(aih.ShowSmsTemplates);
+        }
+
+        internal async void OnSaveTemplate(object? sender, EventArgs e)
+        {
+            await aih.Run(aih.SaveSmsTemplate);
+        }
+
+        internal async void OnTestSend(object? sender, EventArgs e)
+        {
+            await aih.Run(aih.ShowTestSend);
+        }
+
+        internal async void OnSendNow(object? sender, EventArgs e)
+        {
+            await aih.Run(aih.SendNow);
+        }
+    }
+
+    private sealed partial class cs
+    {
+        public MainForm form;
+        public Button toGroup;
+        public Button allToGroup;
+
+        internal async void OnImport(object a, EventArgs b)
+        {
+            await form.Run(form.ImportContacts);
+        }
+
+        internal async void OnAdd(object a, EventArgs b)
+        {
+            await form.Run(form.AddContact);
+        }
+
+        internal void OnFilterChanged1(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal void OnFilterChanged2(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal void OnMoveToGroup(object a, EventArgs b)
+        {
+            form.GroupMenu(toGroup, aka);
+        }
+
+        internal void OnAllToGroup(object a, EventArgs b)
+        {
+            form.GroupMenu(allToGroup, akc);
+        }
+
+        internal async void OnShowPurchases(object a, EventArgs b)
+        {
+            await form.Run(form.ShowPurchases);
+        }
+
+        internal async void OnShowMessages(object a, EventArgs b)
+        {
+            await form.Run(form.ShowContactMessages);
+        }
+
+        internal void OnResetFilters(object a, EventArgs b)
+        {
+            // The flag stays raised while every filter control below is reset and is lowered just
+            // before the single Requery call. Keep any new control reset between the two
+            // assignments.
+            form._refillingFacets = true;
+            foreach (var f in form.FilterBoxes)
+            {
+                f.Clear();
+            }
+
+            foreach (var f in form.DateBoxes)
+            {
+                f.Checked = false;
+            }
+
+            form._cSearch.Text = "";
+            form._minTotal.Text = "";
+            form._minBalance.Text = "";
+            form._fErpActive.Checked = true;
+            form._fRemoved.Checked = false;
+            form._fSource.SelectedIndex = 0;
+            form._fGdpr.SelectedIndex = 0;
+            form._fReach.SelectedIndex = 0;
+            form._refillingFacets = false;
+            form.Requery();
+        }
+
+        internal void OnFilterChanged3(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal void OnFilterChanged4(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal void OnFilterChanged5(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal void OnFilterChanged6(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal void OnFilterChanged7(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal void OnFilterChanged8(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal async void OnReloadFacets1(object a, EventArgs b)
+        {
+            await form.Run(() => form.ReloadPurchaseFacets(true));
+        }
+
+        internal async void OnReloadFacets2(object a, EventArgs b)
+        {
+            await form.Run(() => form.ReloadPurchaseFacets(true));
+        }
+
+        internal void OnFilterChanged9(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal void OnFilterChanged10(object a, EventArgs b)
+        {
+            form.Requery();
+        }
+
+        internal void OnRetrieveContact(object a, System.Windows.Forms.RetrieveVirtualItemEventArgs e)
+        {
+            // In virtual mode the list asks for each row as it is shown, and Item must be set to a
+            // non-null item.
+            e.Item = form.ContactItem(e.ItemIndex);
+        }
+
+        internal void OnContactSelectionChanged(object a, EventArgs b)
+        {
+            form.UpdateContactFooter();
+        }
+
+        internal void OnContactColumnClick(object a, System.Windows.Forms.ColumnClickEventArgs e)
+        {
+            MainForm.ct b = new MainForm.ct();
+            b.alg = this;
+            // Columns at or beyond ContactSortKeys.Length have no sort key, so a click on them is
+            // ignored.
+            if (e.Column >= MainForm.ContactSortKeys.Length)
+            {
+                return;
+            }
+
+            b.column = e.Column;
+            // BeginInvoke queues the sort on the UI thread, so it runs only after this click event
+            // has returned.
+            form.BeginInvoke(new Action(b.alh));
+        }
+
+        internal void OnContactRangeSelected(object a, System.Windows.Forms.ListViewVirtualItemsSelectionRangeChangedEventArgs b)
+        {
+            form.UpdateContactFooter();
+        }
+
+        internal async void OnFirstPage(object a, EventArgs b)
+        {
+            await ala(0);
+        }
+
+        /// <summary>
+        /// The index passed on can be -1 when already on the first page; the same holds past the
+        /// last page for Next.
+        /// </summary>
+        internal async void OnPreviousPage(object a, EventArgs b)
+        {
+            await ala(form._cPageIndex - 1);
+        }
+
+        internal async void OnNextPage(object a, EventArgs b)
+        {
+            await ala(form._cPageIndex + 1);
+        }
+
+        internal async void OnPageBoxChanged(object a, EventArgs b)
+        {
+            // While _cPaging is set, a change to the page box starts no page load.
+            if (!form._cPaging)
+            {
+                // The box is one-based and the page index is zero-based, so a box value of 3 asks
+                // for index 2.
+                await ala((int)form._cPageBox.Value - 1);
+            }
+        }
+    }
+}

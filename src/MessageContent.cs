@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+namespace MiteRa.Desktop;
+
+/// <summary>
+/// SMS/Email log-unun məzmun sütunları.
+/// </summary>
+public sealed record MessageContent(
+    long Id,
+    string Code,
+    string Ts,
+    string Direction,
+    string Channel,
+    string Number,
+    string Name,
+    string Text,
+    string Status,
+    string Extra,
+    string Campaign,
+    string By,
+    string Html,
+    List<string> Attachments);
