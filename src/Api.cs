@@ -160,9 +160,9 @@ public sealed class Api
         // Without a Content-Length header the total stays 0 and no progress is reported. When it
         // is known, progress is a fraction from 0 to 1, so 40960 of 81920 bytes reports 0.5.
         long total = r.Content.Headers.ContentLength ?? 0;
-        await using var src = await r.Content.ReadAsStreamAsync();
+        using var src = await r.Content.ReadAsStreamAsync();
         // Any existing file at the path is overwritten.
-        await using var dst = File.Create(path);
+        using var dst = File.Create(path);
         // The buffer holds 80 KB per read.
         var buf = new byte[80 * 1024];
         long done = 0;
@@ -214,6 +214,10 @@ public sealed class Api
     public Task DeleteTemplate(long id) => Send(HttpMethod.Delete, $"api/email/templates/{id}");
     public Task AddOptOut(string email, string? note) => Send(HttpMethod.Post, "api/email/optouts", new { email, note });
     public Task RemoveOptOut(string email) => Send(HttpMethod.Delete, "api/email/optouts?email=" + Q(email));
+    /// <summary>One address per line; the reply lists the ones that were added.</summary>
+    public async Task<List<OptOut>> AddOptOuts(string text)
+        => JsonSerializer.Deserialize<List<OptOut>>(await Send(HttpMethod.Post, "api/email/optouts/add", new { text }), Json)!;
+    public Task RemoveOptOuts(string text) => Send(HttpMethod.Post, "api/email/optouts/remove", new { text });
 
     /// <summary>
     /// One of "to" / groups / filter / list decides who gets it.

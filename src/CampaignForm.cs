@@ -32,6 +32,8 @@ public sealed class CampaignForm : Form
     private readonly Button _cancel = new() { Text = L.T("Cancel campaign"), AutoSize = true, Tag = "danger" };
 
     private CampaignDetail? _data;
+    // Mono's Windows Forms has no Control.DeviceDpi; the screen's DPI stands in for it.
+    private new int DeviceDpi => (int)Graphics.FromHwnd(IntPtr.Zero).DpiX;
 
     public CampaignForm(Api api, long id, Icon icon)
     {

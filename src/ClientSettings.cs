@@ -39,6 +39,21 @@ public sealed class ClientSettings
 
     private static string FilePath => Path.Combine(Folder, "client.json");
 
+    public static ClientSettings Load()
+    {
+        try
+        {
+            var settings = JsonSerializer.Deserialize<ClientSettings>(File.ReadAllText(FilePath)) ?? new();
+            Log("loaded language=" + settings.Language);
+            return settings;
+        }
+        catch (Exception e) when (e is IOException or JsonException)
+        {
+            Log("no settings: " + e.Message);
+            return new();
+        }
+    }
+
     public void Save()
     {
         Directory.CreateDirectory(Folder);

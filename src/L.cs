@@ -42,7 +42,7 @@ public static partial class L
         // A category not in the table gives the default tuple, whose Shown is null, so the English
         // part is kept. Example: "Customer,Salesman" becomes "Πελάτης, Πωλητής", and "Customer,
         // Other" becomes "Πελάτης, Other".
-        return string.Join(", ", value.Split(',', StringSplitOptions.TrimEntries)
+        return string.Join(", ", value.Split(',').Select(p => p.Trim())
             .Select(p => Categories.FirstOrDefault(c => c.Value == p).Shown ?? p));
     }
 

@@ -116,7 +116,7 @@ public static partial class L
 
         // Settings dialog
         ["Settings"] = "Ρυθμίσεις", ["Server URL:"] = "Διακομιστής:", ["API key:"] = "Κλειδί API:",
-        ["Language:"] = "Γλώσσα:", ["Save"] = "Αποθήκευση", ["Cancel"] = "Άκυρο",
+        ["Language:"] = "Γλώσσα:", ["Save"] = "Αποθήκευση", ["Cancel"] = "Άκυρο", ["OK"] = "OK",
 
         // Log and its Excel export
         ["Log"] = "Καταγραφή", ["Export to Excel…"] = "Εξαγωγή σε Excel…",
@@ -257,6 +257,8 @@ public static partial class L
             "Αυτές οι διευθύνσεις δεν λαμβάνουν πια email. Όσοι απαντούν «ΔΙΑΓΡΑΦΗ» στη διεύθυνση αποστολής προστίθενται εδώ αυτόματα μέσα σε λίγα λεπτά.",
         ["Allow emails to {0} again? Only do this if the customer asked for it."] =
             "Να ξαναλαμβάνει email το {0}; Κάντε το μόνο αν το ζήτησε ο πελάτης.",
+        ["Remove {0}? The address will receive campaign emails again."] = "Αφαίρεση του {0}; Η διεύθυνση θα λαμβάνει ξανά email καμπανιών.",
+        ["Select one row first."] = "Επιλέξτε πρώτα μία γραμμή.",
         ["Unsubscribed from email"] = "Έχει ζητήσει διαγραφή από τα email",
         ["This address asked not to receive emails (do-not-email list)."] =
             "Αυτή η διεύθυνση έχει ζητήσει να μη λαμβάνει email (λίστα διαγραφών).",

@@ -1,4 +1,3 @@
-using MiteRa.Desktop.Cms;
 
 using Mammoth;
 
@@ -45,13 +44,13 @@ public sealed partial class MainForm : Form
         // ---------- action bar: the buttons that act on the visible selection ----------
         FlowLayoutPanel bar = Bar();
         Button sync = new() { Text = L.T("Refresh from ERP"), AutoSize = true };
-        sync.Click += async (_, _) => await SyncAsync();
+        sync.Click += async (_, _) => await ImportContacts();
 
         Button add = new() { Text = L.T("Add…"), AutoSize = true };
         add.Click += async (_, _) => await AddContact();
 
         Button delete = new() { Text = L.T("Delete"), AutoSize = true, Tag = "danger" };
-        delete.Click += async (_, _) => await RemoveContact();
+        delete.Click += async (_, _) => await DeleteContacts();
 
         Button edit = new() { Text = L.T("Edit…"), AutoSize = true };
         edit.Click += (_, _) => EditContact();
@@ -67,16 +66,16 @@ public sealed partial class MainForm : Form
         _fReach.SelectedIndexChanged += async (_, _) => await ReloadContacts();
 
         Button toGroup = new() { Text = L.T("Add selected to group ▾"), AutoSize = true };
-        toGroup.Click += (_, _) => ShowGroupMenu(false);
+        toGroup.Click += (_, _) => GroupMenu(toGroup, AddSelectedToGroup);
 
         Button allToGroup = new() { Text = L.T("Add all matching to group ▾"), AutoSize = true };
-        allToGroup.Click += (_, _) => ShowGroupMenu(true);
+        allToGroup.Click += (_, _) => GroupMenu(allToGroup, AddFilteredToGroup);
 
         Button target = new() { Text = L.T("Send to all matching…"), AutoSize = true, Tag = "primary" };
-        target.Click += async (_, _) => await SendTarget();
+        target.Click += async (_, _) => await StartFilterCampaign();
 
         Button unsubs = new() { Text = L.T("Email unsubscribes…"), AutoSize = true };
-        unsubs.Click += async (_, _) => await ReviewUnsubscribes();
+        unsubs.Click += async (_, _) => await ShowOptOuts();
 
         Button items = new() { Text = L.T("Purchases…"), AutoSize = true };
         items.Click += async (_, _) => await ShowPurchases();
@@ -129,8 +128,8 @@ public sealed partial class MainForm : Form
             dp.ValueChanged += async (_, _) => await ReloadContacts();
         // Besides the contact reload wired through FilterBoxes, these two also call
         // LoadPurchaseItems.
-        _pFamily.Changed += async (_, _) => await LoadPurchaseItems();
-        _pSubfamily.Changed += async (_, _) => await LoadPurchaseItems();
+        _pFamily.Changed += async (_, _) => await ReloadPurchaseFacets(true);
+        _pSubfamily.Changed += async (_, _) => await ReloadPurchaseFacets(true);
 
         _fErpActive.CheckedChanged += async (_, _) => await ReloadContacts();
         _fRemoved.CheckedChanged += async (_, _) => await ReloadContacts();
@@ -172,28 +171,25 @@ public sealed partial class MainForm : Form
         _contacts.VirtualMode = true;
         // In virtual mode the list builds each row on demand from _contactRows by index. Tag
         // carries the row object so selection code can read it back.
-        _contacts.RetrieveVirtualItem += (_, e) => e.Item = new ListViewItem(RowCells(_contactRows[e.ItemIndex]))
-        {
-            Tag = _contactRows[e.ItemIndex]
-        };
-        _contacts.SelectedIndexChanged += (_, _) => UpdateCount();
+        _contacts.RetrieveVirtualItem += (_, e) => e.Item = ContactItem(e.ItemIndex);
+        _contacts.SelectedIndexChanged += (_, _) => UpdateContactFooter();
 
         // Click to sort.
         _contacts.ColumnClick += async (_, e) =>
         {
             // Clicking the current sort column flips the direction. A new column starts descending
             // only if it is listed in SortDefaults.
-            if (e.Column == _sortCol)
-                _sortDesc = !_sortDesc;
+            if (e.Column == _cSortColumn)
+                _cSortDesc = !_cSortDesc;
             else
             {
-                _sortCol = e.Column;
-                _sortDesc = SortDefaults.Contains(e.Column);
+                _cSortColumn = e.Column;
+                _cSortDesc = SortDefaults.Contains(e.Column);
             }
 
             ShowSortArrow();
             // The rows are fetched again in the new order rather than reordered in the list.
-            await Fetch();
+            await ReloadContacts();
         };
         ShowSortArrow();
 
@@ -216,17 +212,17 @@ public sealed partial class MainForm : Form
             _cPageBox, _cPageOf, _cNext, _cLast]);
 
         // _cPage is zero-based, so the last page is _cPages - 1.
-        _cFirst.Click += async (_, _) => { _cPage = 0; await ReloadContacts(); };
-        _cPrev.Click += async (_, _) => { _cPage--; await ReloadContacts(); };
-        _cNext.Click += async (_, _) => { _cPage++; await ReloadContacts(); };
-        _cLast.Click += async (_, _) => { _cPage = _cPages - 1; await ReloadContacts(); };
+        _cFirst.Click += async (_, _) => { _cPageIndex = 0; await ReloadContacts(); };
+        _cPrev.Click += async (_, _) => { _cPageIndex--; await ReloadContacts(); };
+        _cNext.Click += async (_, _) => { _cPageIndex++; await ReloadContacts(); };
+        _cLast.Click += async (_, _) => { _cPageIndex = PageCount - 1; await ReloadContacts(); };
 
         _cPageBox.ValueChanged += async (_, _) =>
         {
             // The box shows a one-based page while _cPage is zero-based. When the page changes
             // elsewhere and the box is set to match, the values agree and no second reload starts.
-            if ((int)_cPageBox.Value != _cPage + 1)
-                await GoToContact((int)_cPageBox.Value);
+            if ((int)_cPageBox.Value != _cPageIndex + 1)
+                await GoToPage((int)_cPageBox.Value - 1);
         };
 
         // Docked controls are laid out starting from the last one added, each taking the outermost
@@ -250,26 +246,26 @@ public sealed partial class MainForm : Form
 
         FlowLayoutPanel bar = Bar();
         Button create = new() { Text = L.T("New group…"), AutoSize = true };
-        create.Click += async (_, _) => await CreateGroup();
+        create.Click += async (_, _) => await AddGroup();
 
         Button rename = new() { Text = L.T("Rename…"), AutoSize = true };
-        rename.Click += (_, _) => RenameGroup();
+        rename.Click += (_, _) => RenameSelectedGroup();
 
         Button delete = new() { Text = L.T("Delete group"), AutoSize = true, Tag = "danger" };
-        delete.Click += async (_, _) => await DeleteGroup();
+        delete.Click += async (_, _) => await DeleteSelectedGroup();
 
         Button remove = new() { Text = L.T("Remove selected members"), AutoSize = true };
-        remove.Click += async (_, _) => await RemoveMembers();
+        remove.Click += async (_, _) => await RemoveSelectedMembersFromGroup();
 
         Button send = new() { Text = L.T("Send SMS to this group"), AutoSize = true };
-        send.Click += async (_, _) => await ComposeToGroup();
+        send.Click += ComposeToSelectedGroup;
 
         bar.Controls.AddRange([create, rename, delete, remove, send, _gCount]);
 
         Theme.StyleGroupList(_groupList, o => o is Group g
             ? (g.Name, g.Count.ToString())
             : (o.ToString() ?? "", ""));
-        _groupList.SelectedIndexChanged += async (_, _) => await ShowMembers();
+        _groupList.SelectedIndexChanged += async (_, _) => await ReloadMembers();
 
         _members.MultiSelect = true;
 

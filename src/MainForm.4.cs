@@ -114,8 +114,8 @@ public sealed partial class MainForm : Form
             list.Items.Clear();
             foreach (var t in templates)
                 list.Items.Add(new ListViewItem(new[] { t.Name, t.Subject,
-                    t.Attachments == 0 ? "" : t.Attachments.ToString(), FileSize(t.Size),
-                    DateOf(t.Created), t.CreatedBy ?? "" }) { Tag = t });
+                    t.Files == 0 ? "" : t.Files.ToString(), FileSize(t.Bytes),
+                    DateOf(t.Updated), t.UpdatedBy ?? "" }) { Tag = t });
             list.EndUpdate();
         }
         await Reload();
@@ -197,7 +197,7 @@ public sealed partial class MainForm : Form
             var templates = await _api.SmsTemplates();
             list.Items.Clear();
             foreach (var t in templates)
-                list.Items.Add(new ListViewItem(new[] { t.Name, t.Text, DateOf(t.Created), t.CreatedBy ?? "" }) { Tag = t });
+                list.Items.Add(new ListViewItem(new[] { t.Name, t.Text, DateOf(t.Updated), t.UpdatedBy ?? "" }) { Tag = t });
             list.EndUpdate();
         }
         await Reload();

@@ -25,7 +25,7 @@ public sealed partial class MainForm : Form
             return;
         }
         // The parts this message takes.
-        var parts = SmsText.Measure(text).Parts;
+        var parts = SmsText.Measure(text).Segments;
         if (_toOne.Checked)
         {
             // Uses the same rule as Normalize, so a number typed as +30 or 0030 is sent as the
@@ -347,7 +347,7 @@ public sealed partial class MainForm : Form
             var email = list.SelectedItems[0].Text;
             if (!Confirm(L.F("Remove {0}? The address will receive campaign emails again.", email)))
                 return;
-            await _api.DeleteOptOut(email);
+            await _api.RemoveOptOut(email);
             await LoadOptOuts(list);
         };
         // Docked controls are laid out from the last one added: help goes at the very top, the bar
@@ -461,7 +461,7 @@ public sealed partial class MainForm : Form
             if (string.IsNullOrWhiteSpace(name)) return;
             // Creating a group only reloads the list; the contacts are not added to it through
             // act.
-            await _api.AddGroup(name, "");
+            await _api.CreateGroup(name);
             await ReloadGroups();
         });
         menu.Show(anchor, new Point(0, anchor.Height));

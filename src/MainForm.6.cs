@@ -43,7 +43,7 @@ public sealed partial class MainForm : Form
 
     private async Task ShowEmailSettings()
     {
-        var dialog = new EmailSettingsDialog { Main = this };
+        var dialog = new EmailSettingsPage { Owner = this };
         // The settings are awaited before any control exists. If this call throws, no dialog is
         // built or shown.
         var settings = await _api.EmailSettings();
@@ -77,7 +77,7 @@ public sealed partial class MainForm : Form
         Field(common, "Sender name:", dialog.FromName);
         Field(common, "Company (unsubscribe line):", dialog.Company);
 
-        dialog.MicrosoftGrid = FormGrid();
+        dialog.GraphPanel = FormGrid();
         dialog.Tenant = new TextBox { Width = 320, Text = settings.Tenant };
         dialog.Client = new TextBox { Width = 320, Text = settings.ClientId };
         // When a secret is already stored, the placeholder tells the user that an empty box keeps
@@ -88,37 +88,37 @@ public sealed partial class MainForm : Form
             UseSystemPasswordChar = true,
             PlaceholderText = L.T(settings.SecretSet ? "saved (leave empty to keep it)" : ""),
         };
-        dialog.SaveToSent = new CheckBox { Text = L.T("Keep a copy in Sent Items"), AutoSize = true, Checked = settings.SaveToSent };
-        Field(dialog.MicrosoftGrid, "Tenant ID:", dialog.Tenant);
-        Field(dialog.MicrosoftGrid, "Client ID:", dialog.Client);
-        Field(dialog.MicrosoftGrid, "Client secret:", dialog.Secret);
-        Field(dialog.MicrosoftGrid, "", dialog.SaveToSent);
+        dialog.Sent = new CheckBox { Text = L.T("Keep a copy in Sent Items"), AutoSize = true, Checked = settings.SaveToSent };
+        Field(dialog.GraphPanel, "Tenant ID:", dialog.Tenant);
+        Field(dialog.GraphPanel, "Client ID:", dialog.Client);
+        Field(dialog.GraphPanel, "Client secret:", dialog.Secret);
+        Field(dialog.GraphPanel, "", dialog.Sent);
 
-        dialog.SmtpGrid = FormGrid();
+        dialog.SmtpPanel = FormGrid();
         dialog.Host = new TextBox { Width = 300, Text = settings.Host };
         dialog.Port = new TextBox { Width = 80, Text = settings.Port };
         dialog.Ssl = new CheckBox { Text = "TLS / SSL", AutoSize = true, Checked = settings.Ssl };
         dialog.User = new TextBox { Width = 300, Text = settings.User };
-        dialog.Password = new TextBox
+        dialog.Pass = new TextBox
         {
             Width = 300,
             UseSystemPasswordChar = true,
             PlaceholderText = L.T(settings.PasswordSet ? "saved (leave empty to keep it)" : ""),
         };
-        Field(dialog.SmtpGrid, "SMTP server:", dialog.Host);
-        Field(dialog.SmtpGrid, "Port:", dialog.Port);
-        Field(dialog.SmtpGrid, "", dialog.Ssl);
-        Field(dialog.SmtpGrid, "User name:", dialog.User);
-        Field(dialog.SmtpGrid, "Password:", dialog.Password);
+        Field(dialog.SmtpPanel, "SMTP server:", dialog.Host);
+        Field(dialog.SmtpPanel, "Port:", dialog.Port);
+        Field(dialog.SmtpPanel, "", dialog.Ssl);
+        Field(dialog.SmtpPanel, "User name:", dialog.User);
+        Field(dialog.SmtpPanel, "Password:", dialog.Pass);
 
-        dialog.MicrosoftPrerequisites = L.T("What is needed for Microsoft 365:") + "\r\n"
+        dialog.PreM = L.T("What is needed for Microsoft 365:") + "\r\n"
             + L.T("• A mailbox for the campaigns, e.g. a shared mailbox newsletter@your-company.gr.") + "\r\n"
             + L.T("• An app in Microsoft Entra with the Mail.Send permission (and Mail.ReadWrite, to read replies and «ΔΙΑΓΡΑΦΗ»), limited to that mailbox only.") + "\r\n"
             + L.T("• Its Tenant ID, Client ID and a Client secret, entered here. SYRALIO sets these up with a script run by a Microsoft 365 administrator.");
-        dialog.SmtpPrerequisites = L.T("What is needed for SMTP:") + "\r\n"
+        dialog.PreS = L.T("What is needed for SMTP:") + "\r\n"
             + L.T("• An email account with SMTP: server, port (587 with TLS or 465), user name and password.") + "\r\n"
             + L.T("• A provider that allows bulk sending. With SMTP the replies and «ΔΙΑΓΡΑΦΗ» are not read automatically.");
-        dialog.PrerequisitesBox = Prerequisites(dialog.MicrosoftPrerequisites);
+        dialog.Pre = Prerequisites(dialog.PreM);
 
         var bar = Bar();
         bar.Dock = DockStyle.Bottom;
@@ -138,13 +138,13 @@ public sealed partial class MainForm : Form
 
         // Both buttons share one parent, so toggling either one also flips M365. This single
         // handler therefore sees every mode change.
-        dialog.M365.CheckedChanged += dialog.OnModeChanged;
-        save.Click += dialog.OnSaveClick;
-        test.Click += dialog.OnTestClick;
+        dialog.M365.CheckedChanged += dialog.ModeChanged;
+        save.Click += dialog.SaveClick;
+        test.Click += dialog.TestClick;
 
         // Docking is laid out from the last control in the collection backwards. The bar is added
         // last so it claims the bottom edge before the other controls are placed.
-        form.Controls.AddRange([dialog.SmtpGrid, dialog.MicrosoftGrid, common, dialog.PrerequisitesBox, bar]);
+        form.Controls.AddRange([dialog.SmtpPanel, dialog.GraphPanel, common, dialog.Pre, bar]);
         form.CancelButton = close;
         dialog.ShowMode();
         Theme.Apply(form, DeviceDpi);

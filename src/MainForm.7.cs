@@ -1,5 +1,4 @@
 using System.Text.Json;
-using MiteRa.Client;
 using Font = System.Drawing.Font;
 using Size = System.Drawing.Size;
 using Point = System.Drawing.Point;
@@ -75,12 +74,12 @@ public sealed partial class MainForm : Form
 
         internal void OnMoveToGroup(object a, EventArgs b)
         {
-            form.GroupMenu(toGroup, aka);
+            form.GroupMenu(toGroup, form.AddSelectedToGroup);
         }
 
         internal void OnAllToGroup(object a, EventArgs b)
         {
-            form.GroupMenu(allToGroup, akc);
+            form.GroupMenu(allToGroup, form.AddFilteredToGroup);
         }
 
         internal async void OnShowPurchases(object a, EventArgs b)
@@ -207,7 +206,7 @@ public sealed partial class MainForm : Form
 
         internal async void OnFirstPage(object a, EventArgs b)
         {
-            await ala(0);
+            await form.GoToPage(0);
         }
 
         /// <summary>
@@ -216,12 +215,12 @@ public sealed partial class MainForm : Form
         /// </summary>
         internal async void OnPreviousPage(object a, EventArgs b)
         {
-            await ala(form._cPageIndex - 1);
+            await form.GoToPage(form._cPageIndex - 1);
         }
 
         internal async void OnNextPage(object a, EventArgs b)
         {
-            await ala(form._cPageIndex + 1);
+            await form.GoToPage(form._cPageIndex + 1);
         }
 
         internal async void OnPageBoxChanged(object a, EventArgs b)
@@ -231,7 +230,7 @@ public sealed partial class MainForm : Form
             {
                 // The box is one-based and the page index is zero-based, so a box value of 3 asks
                 // for index 2.
-                await ala((int)form._cPageBox.Value - 1);
+                await form.GoToPage((int)form._cPageBox.Value - 1);
             }
         }
     }

@@ -62,7 +62,7 @@ public sealed partial class MainForm : Form
     private readonly HtmlEditor _editor = new() { Width = 980, Height = 440 };
     private readonly ListBox _attachList = new() { Width = 520, Height = 76, IntegralHeight = false };
     private readonly Label _attachInfo = new() { AutoSize = true, ForeColor = SystemColors.GrayText, Padding = new Padding(8, 4, 0, 0) };
-    private readonly List<(string path, long len)> _attachments = [];
+    private readonly List<(string Path, long Size)> _attachments = [];
     private readonly List<Control> _smsRows = [], _emailRows = [];
     private readonly Label _templateInfo = new() { AutoSize = true, ForeColor = SystemColors.GrayText, Padding = new Padding(8, 7, 0, 0) };
     private string _templateName = "";
@@ -78,7 +78,7 @@ public sealed partial class MainForm : Form
     private DesktopUpdate? _available;
     private string _updateNotified = "";
     private string _serverDesktopVersion = "";
-    private EmailStatus _emailStatus = new();
+    private EmailStatus _emailStatus = new(false, "", "", "", "", 0);
     // Campaign filter counts split by delivery method, so the mode can follow the recipients.
     private int _campaignFilterEmails;
 
