@@ -129,8 +129,6 @@ public sealed partial class MainForm
     private async Task ShowTestSend()
     {
         var email = _chEmail.Checked;
-        if (email ? await _editor.IsEmptyAsync() : _text.Text.Trim().Length == 0)
-        { Info(L.T(email ? "Write the message first." : "Type a message first.")); return; }
         var start = SelectedContacts().FirstOrDefault();
         var picker = new PreviewPicker
         {

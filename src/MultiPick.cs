@@ -14,7 +14,7 @@ public sealed class MultiPick : Button
 
     public MultiPick(int width)
     {
-        Width = width;
+        Size = new Size(width, 28);
         TextAlign = ContentAlignment.MiddleLeft;
         _list.Size = new Size(Math.Max(width, 240), 280);
         _drop.Items.Add(new ToolStripControlHost(_list) { Padding = Padding.Empty, AutoSize = false, Size = _list.Size });

@@ -32,7 +32,7 @@ public class StartTests(ServerFixture server)
         var api = new Api(new ClientSettings { ServerUrl = server.Url, ApiKey = "wrong" });
         var e = await Assert.ThrowsAsync<ApiException>(() => api.Status());
         Assert.Equal("The server rejected the API key (Settings).", e.Message);
-        Assert.Equal("ok", (await server.Api().Status()).State);
+        Assert.True((await server.Api().Status()).Contacts > 0);   // the right key gets in
     }
 
     [Fact]

@@ -1,0 +1,105 @@
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using MiteRa.Desktop;
+using Control = System.Windows.Forms.Control;
+
+namespace MiteRa.Tests;
+
+// J13, J15: the email editor, and a Word document imported as the email body.
+[Collection("server")]
+public class EditorTests(ServerFixture server)
+{
+    [Fact]
+    public Task EditorSetsGetsInsertsAndTellsEmpty() => Ui.Run(async () =>
+    {
+        var editor = new HtmlEditor();
+        await editor.StartAsync();
+        Assert.True(await editor.IsEmptyAsync());
+        await editor.SetHtmlAsync("<p>Καλημέρα <strong>σας</strong></p>");
+        Assert.Equal("<p>Καλημέρα <strong>σας</strong></p>", await editor.GetHtmlAsync());
+        await editor.InsertTextAsync("{Όνομα} <b>");
+        Assert.Contains("{Όνομα} &lt;b&gt;", await editor.GetHtmlAsync());
+        Assert.False(await editor.IsEmptyAsync());
+        await editor.SetHtmlAsync("");
+        Assert.True(await editor.IsEmptyAsync());
+    });
+
+    [Fact]
+    public Task WordDocumentBecomesTheEmailBody() => Ui.Run(async () =>
+    {
+        var form = new MainForm(server.Settings);
+        await Ui.CallAsync(form, "ShowChannel");
+        var file = Docx("Προσφορά Μαΐου",
+            new Paragraph(new Run(new Text("Μόνο ")), new Run(new RunProperties(new Bold()), new Text("σήμερα"))),
+            new Table(new TableRow(new TableCell(new Paragraph(new Run(new Text("Κήπος")))))));
+        Assert.Empty(await Import(form, file));
+        var html = await Ui.Get<HtmlEditor>(form, "_editor").GetHtmlAsync();
+        Assert.Contains("<p>Μόνο <strong>σήμερα</strong></p>", html);
+        Assert.Matches("<table[^>]*border=\"1\"[^>]*>.*Κήπος", html);
+        Assert.Equal("Προσφορά Μαΐου", Ui.Get<TextBox>(form, "_subject").Text);
+        Assert.Equal(L.F("from the Word file «{0}»", "Προσφορά Μαΐου.docx"), Ui.Get<Label>(form, "_templateInfo").Text);
+    });
+
+    [Fact]
+    public Task ImportAsksBeforeReplacingAndWarnsOfBadEmptyAndLargeDocuments() => Ui.Run(async () =>
+    {
+        var form = new MainForm(server.Settings);
+        await Ui.CallAsync(form, "ShowChannel");
+        var editor = Ui.Get<HtmlEditor>(form, "_editor");
+        Ui.Get<TextBox>(form, "_subject").Text = "Θέμα";
+        await editor.SetHtmlAsync("<p>Κρατήστε με</p>");
+        var big = Docx("big", new Paragraph(new Run(new Text(new string('α', 1_500_000)))));
+
+        Assert.Equal(new[] { L.T("Replace the message in the editor with the Word document?") }, await Import(form, big, DialogResult.Cancel));
+        Assert.Equal("<p>Κρατήστε με</p>", await editor.GetHtmlAsync());
+
+        var broken = Path.Combine(Path.GetTempPath(), "broken.docx");
+        File.WriteAllText(broken, "not a zip");
+        Assert.StartsWith(L.F("Could not read the file: {0}", ""), (await Import(form, broken)).Last());
+        Assert.Equal(L.T("The document is empty."), (await Import(form, Docx("empty"))).Last());
+        Assert.Equal("<p>Κρατήστε με</p>", await editor.GetHtmlAsync());
+
+        var said = await Import(form, big);
+        Assert.StartsWith(L.F("The document's pictures make the message {0}", "").Split('{')[0], said.Last());
+        Assert.False(await editor.IsEmptyAsync());
+        Assert.Equal("Θέμα", Ui.Get<TextBox>(form, "_subject").Text);   // a subject already typed stays
+    });
+
+    private static string Docx(string name, params OpenXmlElement[] body)
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), name + ".docx");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document);
+        doc.AddMainDocumentPart().Document = new Document(new Body(body));
+        return path;
+    }
+
+    /// <summary>Runs ImportWord answering its modal dialogs as a person would: picks the file in the file
+    /// dialog, answers each message box with the reply; returns the messages shown.</summary>
+    private static async Task<List<string>> Import(MainForm form, string file, DialogResult reply = DialogResult.OK)
+    {
+        var said = new List<string>();
+        var answered = new HashSet<Form>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && answered.Add(f)).ToList())
+                if (dialog.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic) is { } text)
+                {
+                    said.Add((string)text.GetValue(dialog)!);
+                    ((Button)(reply == DialogResult.OK ? dialog.AcceptButton : dialog.CancelButton)!).PerformClick();
+                }
+                else
+                {
+                    All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                    ((Button)dialog.AcceptButton!).PerformClick();
+                }
+        };
+        timer.Start();
+        await Ui.CallAsync(form, "ImportWord");
+        return said;
+    }
+
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(All).Prepend(c);
+}
