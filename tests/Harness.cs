@@ -47,23 +47,30 @@ public sealed class TempConfig : IDisposable
 /// <summary>Runs a piece of the program on its own UI thread with a message loop, as the program runs.</summary>
 public static class Ui
 {
-    public static Task<T> Run<T>(Func<Task<T>> body)
+    // One UI thread for the whole run: under Mono, once a second UI thread has ended no message loop runs again.
+    private static readonly Lazy<SynchronizationContext> Loop = new(() =>
     {
-        var done = new TaskCompletionSource<T>();
-        var thread = new Thread(() =>
+        var ready = new TaskCompletionSource<SynchronizationContext>();
+        var thread = new System.Threading.Thread(() =>
         {
             var context = new WindowsFormsSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(context);
-            context.Post(async _ =>
-            {
-                try { done.SetResult(await body()); }
-                catch (Exception e) { done.SetException(e); }
-                finally { Application.ExitThread(); }
-            }, null);
+            ready.SetResult(context);
             Application.Run();
-        });
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
+        return ready.Task.Result;
+    });
+
+    public static Task<T> Run<T>(Func<Task<T>> body)
+    {
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Loop.Value.Post(async _ =>
+        {
+            try { done.SetResult(await body()); }
+            catch (Exception e) { done.SetException(e); }
+        }, null);
         return done.Task;
     }
 
