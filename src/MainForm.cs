@@ -78,7 +78,7 @@ public sealed partial class MainForm : Form
     private DesktopUpdate? _available;
     private string _updateNotified = "";
     private string _serverDesktopVersion = "";
-    private EmailStatus _emailStatus = new(false, "", "", "", "", 0);
+    private EmailStatus _emailStatus = new(false, "", "", "", "", 2_800_000);
     // Campaign filter counts split by delivery method, so the mode can follow the recipients.
     private int _campaignFilterEmails;
 
