@@ -50,10 +50,10 @@ public sealed partial class MainForm : Form
         add.Click += async (_, _) => await AddContact();
 
         Button delete = new() { Text = L.T("Delete"), AutoSize = true, Tag = "danger" };
-        delete.Click += async (_, _) => await DeleteContacts();
+        delete.Click += OnDeleteContactsClick;
 
         Button edit = new() { Text = L.T("Edit…"), AutoSize = true };
-        edit.Click += (_, _) => EditContact();
+        edit.Click += OnEditContactClick;
 
         _fSource.Items.AddRange([L.T("All"), L.T("ERP"), L.T("Manual")]);
         _fSource.SelectedIndex = 0;
@@ -72,13 +72,13 @@ public sealed partial class MainForm : Form
         allToGroup.Click += (_, _) => GroupMenu(allToGroup, AddFilteredToGroup);
 
         Button target = new() { Text = L.T("Send to all matching…"), AutoSize = true, Tag = "primary" };
-        target.Click += async (_, _) => await StartFilterCampaign();
+        target.Click += OnStartFilterCampaignClick;
 
         Button unsubs = new() { Text = L.T("Email unsubscribes…"), AutoSize = true };
-        unsubs.Click += async (_, _) => await ShowOptOuts();
+        unsubs.Click += OnShowOptOutsClick;
 
         Button items = new() { Text = L.T("Purchases…"), AutoSize = true };
-        items.Click += async (_, _) => await ShowPurchases();
+        items.Click += OnShowPurchasesClick;
 
         Button msgs = new() { Text = L.T("Messages…"), AutoSize = true };
         msgs.Click += async (_, _) => await ShowContactMessages();
@@ -92,7 +92,7 @@ public sealed partial class MainForm : Form
             _minTotal.Clear();
             _minBalance.Clear();
             foreach (DateTimePicker date in DateBoxes)
-                date.Value = date.MinDate;
+                date.Checked = false;
             _pFamily.Clear();
             _pSubfamily.Clear();
             _pCategory.Clear();
@@ -134,7 +134,7 @@ public sealed partial class MainForm : Form
         _fErpActive.CheckedChanged += async (_, _) => await ReloadContacts();
         _fRemoved.CheckedChanged += async (_, _) => await ReloadContacts();
 
-        _contacts.DoubleClick += (_, _) => EditContact();
+        _contacts.DoubleClick += OnEditContactClick;
 
         // ---------- the filter rows ----------
         // Row 1 is the person, row 2 is where they are, row 3 is what they bought, row 4 the rest.

@@ -170,10 +170,10 @@ public sealed partial class MainForm
         var filter = CurrentFilter();
         var sort = ContactSortKeys[_cSortColumn];
         var page = await _api.Contacts(filter, _cPageSize, _cPageIndex * _cPageSize, sort, _cSortDesc);
-        // An empty page with a nonzero total means the filter narrowed and the page index now
+        // An empty page past the first means the filter narrowed and the page index now
         // points past the end. Jump to the last page: total 2,500 and page size 1,000 give
-        // (2,499)/1,000 = 2, the third page, rows 2,001–2,500.
-        if (page.Items.Count == 0 && page.Total > 0 && _cPageIndex > 0)
+        // (2,499)/1,000 = 2, the third page, rows 2,001–2,500; a total of 0 gives the first.
+        if (page.Items.Count == 0 && _cPageIndex > 0)
         {
             // Στένεψε το αποτέλεσμα και έμεινε πίσω από τους πρώτους· γύρισε στην τελευταία σελίδα.
             _cPageIndex = (page.Total - 1) / _cPageSize;
