@@ -44,10 +44,10 @@ public sealed partial class MainForm : Form
         // ---------- action bar: the buttons that act on the visible selection ----------
         FlowLayoutPanel bar = Bar();
         Button sync = new() { Text = L.T("Refresh from ERP"), AutoSize = true };
-        sync.Click += async (_, _) => await ImportContacts();
+        sync.Click += async (_, _) => await Run(ImportContacts);
 
         Button add = new() { Text = L.T("Add…"), AutoSize = true };
-        add.Click += async (_, _) => await AddContact();
+        add.Click += async (_, _) => await Run(AddContact);
 
         Button delete = new() { Text = L.T("Delete"), AutoSize = true, Tag = "danger" };
         delete.Click += OnDeleteContactsClick;
@@ -81,7 +81,7 @@ public sealed partial class MainForm : Form
         items.Click += OnShowPurchasesClick;
 
         Button msgs = new() { Text = L.T("Messages…"), AutoSize = true };
-        msgs.Click += async (_, _) => await ShowContactMessages();
+        msgs.Click += async (_, _) => await Run(ShowContactMessages);
 
         Button clear = new() { Text = L.T("Clear filters"), AutoSize = true };
         clear.Click += async (_, _) =>
@@ -246,16 +246,16 @@ public sealed partial class MainForm : Form
 
         FlowLayoutPanel bar = Bar();
         Button create = new() { Text = L.T("New group…"), AutoSize = true };
-        create.Click += async (_, _) => await AddGroup();
+        create.Click += OnAddGroup;
 
         Button rename = new() { Text = L.T("Rename…"), AutoSize = true };
-        rename.Click += (_, _) => RenameSelectedGroup();
+        rename.Click += OnRenameGroup;
 
         Button delete = new() { Text = L.T("Delete group"), AutoSize = true, Tag = "danger" };
-        delete.Click += async (_, _) => await DeleteSelectedGroup();
+        delete.Click += async (_, _) => await Run(DeleteSelectedGroup);
 
         Button remove = new() { Text = L.T("Remove selected members"), AutoSize = true };
-        remove.Click += async (_, _) => await RemoveSelectedMembersFromGroup();
+        remove.Click += OnRemoveSelectedMembers;
 
         Button send = new() { Text = L.T("Send SMS to this group"), AutoSize = true };
         send.Click += ComposeToSelectedGroup;
@@ -265,7 +265,7 @@ public sealed partial class MainForm : Form
         Theme.StyleGroupList(_groupList, o => o is Group g
             ? (g.Name, g.Count.ToString())
             : (o.ToString() ?? "", ""));
-        _groupList.SelectedIndexChanged += async (_, _) => await ReloadMembers();
+        _groupList.SelectedIndexChanged += OnReloadMembers;
 
         _members.MultiSelect = true;
 

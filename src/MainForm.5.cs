@@ -334,7 +334,7 @@ public sealed partial class MainForm : Form
         var add = new Button { Text = L.T("Add address…"), AutoSize = true };
         var erase = new Button { Text = L.T("Remove (allow email again)"), AutoSize = true };
         bar.Controls.AddRange(new Control[] { add, erase });
-        add.Click += async (_, _) => await AddOptOut(dialog, list);
+        add.Click += AddOptOutClick(() => LoadOptOuts(list));
         erase.Click += async (_, _) =>
         {
             if (list.SelectedItems.Count == 0)
@@ -452,18 +452,11 @@ public sealed partial class MainForm : Form
     {
         var menu = new ContextMenuStrip();
         foreach (var g in _groups)
-            menu.Items.Add($"{g.Name}  ({g.Count})", null, async (_, _) => await act(g));
+            menu.Items.Add($"{g.Name}  ({g.Count})", null, GroupClick(g, act));
         // The separator is added only when groups were listed above it.
         if (_groups.Count > 0) menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add(L.T("New group…"), null, async (_, _) =>
-        {
-            var name = Prompt(L.T("New group"), L.T("Name:"));
-            if (string.IsNullOrWhiteSpace(name)) return;
-            // Creating a group only reloads the list; the contacts are not added to it through
-            // act.
-            await _api.CreateGroup(name);
-            await ReloadGroups();
-        });
+        // Creating a group hands it to act too, so the contacts are added to the new group.
+        menu.Items.Add(L.T("New group…"), null, NewGroupClick(act));
         menu.Show(anchor, new Point(0, anchor.Height));
     }
 

@@ -86,7 +86,7 @@ public sealed partial class MainForm
         _groupPick.ItemCheck += (_, _) => BeginInvoke(new Action(UpdateCounter));
         _groupPick.FormattingEnabled = true;
         _groupPick.Format += GroupFormat;
-        _number.TextChanged += (_, _) => _numberName.Text = _names.GetValueOrDefault(Normalize(_number.Text) ?? "", "");
+        _number.TextChanged += (_, _) => _numberName.Text = Normalize(_number.Text) is { } n ? _names.GetValueOrDefault(n, "") : "";
         _subject.Enter += (_, _) => _subjectLast = true;
         _editor.Enter += (_, _) => _subjectLast = false;
         FollowChannel();

@@ -10,7 +10,7 @@ public static class PlaceholderTextExtension
             get => box.Controls.OfType<Label>().FirstOrDefault()?.Text ?? "";
             set
             {
-                var hint = new Label { Text = value, AutoSize = true, ForeColor = SystemColors.GrayText, BackColor = SystemColors.Window, Location = new Point(1, 1), Cursor = Cursors.IBeam };
+                var hint = new Label { Text = value, AutoSize = true, ForeColor = SystemColors.GrayText, BackColor = SystemColors.Window, Location = new Point(1, 1), Cursor = Cursors.IBeam, Visible = box.TextLength == 0 };
                 hint.Click += (_, _) => box.Focus();
                 box.TextChanged += (_, _) => hint.Visible = box.TextLength == 0;
                 box.Controls.Add(hint);

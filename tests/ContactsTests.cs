@@ -177,6 +177,11 @@ public class ContactsTests(ServerFixture server)
             Assert.StartsWith(Report(0, 0) + ".\n", (await Job(form, "ImportContacts", Ok, Ok))[1]);   // read again: no change
             File.Delete(erp.File);
             Assert.StartsWith(L.F("Import failed: {0}", $"The ERP export {erp.File} could not be read"), (await Job(form, "ImportContacts", Ok, Ok))[1]);
+            File.WriteAllText(erp.File, """{ "columns": [], "customers": [[]] }""");   // a row the server cannot read: it answers 500
+            using var person = new Person(Ok, Ok);
+            Press(form, L.T("Refresh from ERP"));
+            await Until(() => person.Saw.Count == 2);
+            Assert.Equal(L.Server("500 Internal Server Error"), person.Saw[1]);
         });
     }
 
@@ -308,7 +313,17 @@ public class ContactsTests(ServerFixture server)
         Pick(form, "_fCity", 0, "Λάρισα");
         await Reload(form);
         Select(form, 0, 1);
-        Assert.Equal([L.F("Added {0} contact(s) to \"{1}\".", 2, name)], await Job(form, "AddSelectedToGroup", [group], Ok));
+        await Ui.CallAsync(form, "ReloadGroups");
+        var fresh = Unique("Νέα");
+        using (var person = new Person(Ok, Type(fresh), Ok))   // the menu's counts follow; «New group…» adds the selection to it
+        {
+            GroupMenu(form, $"{name}  (0)");
+            await Until(() => GroupMenu(form).Contains($"{name}  (2)"));
+            GroupMenu(form, L.T("New group…"));
+            await Until(() => GroupMenu(form).Contains($"{fresh}  (2)"));
+            Assert.Equal([L.F("Added {0} contact(s) to \"{1}\".", 2, name), L.T("New group"), L.F("Added {0} contact(s) to \"{1}\".", 2, fresh)], person.Saw);
+        }
+        await api.DeleteGroup((await api.Groups()).Single(g => g.Name == fresh).Id);
         Assert.Single(await Job(form, "AddFilteredToGroup", [group], No));   // asked, cancelled
         Assert.Equal([L.F("Add all {0} contacts shown ({1}) to \"{2}\"?", Total(form), "Λάρισα · " + L.T("active in ERP"), name),
             L.F("Added {0} contact(s) to \"{1}\".", Total(form) - 2, name)], await Job(form, "AddFilteredToGroup", [group], Ok, Ok));
@@ -343,29 +358,36 @@ public class ContactsTests(ServerFixture server)
     {
         var form = new MainForm(server.Settings);
         var name = Unique("Ομάδα");
-        await Job(form, "AddGroup", Type(name));
         var groups = Ui.Get<ListBox>(form, "_groupList");
         var members = Ui.Get<ListView>(form, "_members");
         Group Selected() => (Group)groups.SelectedItem!;
+        using var person = new Person(Type("   "), Ok, Type(name), Type(name + "+"), Ok);   // through the bar's buttons
+        Press(form, L.T("New group…"));   // a name of spaces: the server's sentence shows
+        await Until(() => person.Saw.Count == 2);
+        Press(form, L.T("New group…"));
+        await Until(() => groups.Items.Cast<Group>().Any(x => x.Name == name));
         groups.SelectedItem = groups.Items.Cast<Group>().Single(x => x.Name == name);
         Assert.Equal(0, Selected().Count);
         var three = (await api.Contacts(new ContactFilter(Reach: "mobile"), 3)).Items.Select(c => c.Id).ToArray();
         Assert.Equal((3, 0), (await api.AddToGroup(Selected().Id, three, null), await api.AddToGroup(Selected().Id, three.Take(2).ToArray(), null)));   // each once
-        await Job(form, "RenameSelectedGroup", Type(name + "+"));
-        Assert.Equal((name + "+", 3), (Selected().Name, Selected().Count));
+        Press(form, L.T("Rename…"));
+        await Until(() => Selected().Name == name + "+");
+        Assert.Equal(3, Selected().Count);
         await Until(() => members.Items.Count == 3);
         Assert.Equal(L.F("{0} member(s) in \"{1}\"", 3, name + "+"), Text(form, "_gCount"));
         Shown(members).Items[0].Selected = true;
-        await Ui.CallAsync(form, "RemoveSelectedMembersFromGroup");
+        Press(form, L.T("Remove selected members"));
         await Until(() => members.Items.Count == 2);
         Assert.Equal(2, Selected().Count);
         Ui.Call(form, "ComposeToSelectedGroup", null, EventArgs.Empty);
         Assert.Equal([Selected().Id], Ui.Get<CheckedListBox>(form, "_groupPick").CheckedItems.Cast<Group>().Select(x => x.Id));
         Assert.Equal((true, true, 2), (On(form, "_toGroups"), On(form, "_chSms"), Tab(form)));
         var id = Selected().Id;
-        Assert.Equal([L.F("Delete group \"{0}\"? Its contacts stay in Contacts.", name + "+")], await Job(form, "DeleteSelectedGroup", Ok));
-        Assert.DoesNotContain(groups.Items.Cast<Group>(), x => x.Id == id);
+        Press(form, L.T("Delete group"));
+        await Until(() => !groups.Items.Cast<Group>().Any(x => x.Id == id));
         Assert.DoesNotContain(await api.Groups(), x => x.Id == id);
+        Assert.Equal([L.T("New group"), L.Server("Give the group a name."), L.T("New group"), L.T("Rename group"),
+            L.F("Delete group \"{0}\"? Its contacts stay in Contacts.", name + "+")], person.Saw);
     });
 
     /// <summary>Answers each modal dialog on top with the next step; an unexpected one fails the test. Saw: messages, titles.</summary>
@@ -423,6 +445,17 @@ public class ContactsTests(ServerFixture server)
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(All).Prepend(c);
     /// <summary>A button of the unshown window (PerformClick clicks only one on the screen).</summary>
     private static void Press(MainForm form, string button) => Ui.Call(All(form).OfType<Button>().Single(b => b.Text == button), "OnClick", EventArgs.Empty);
+
+    /// <summary>The items of the menu behind «Add selected to group ▾», clicking the one named.</summary>
+    private static List<string> GroupMenu(MainForm form, string? click = null)
+    {
+        Press(form, L.T("Add selected to group ▾"));
+        var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+        var menu = strips.Select(s => s.Target).OfType<ContextMenuStrip>().Last();
+        menu.Close();
+        menu.Items.Cast<ToolStripItem>().SingleOrDefault(i => i.Text == click)?.PerformClick();
+        return menu.Items.Cast<ToolStripItem>().Select(i => i.Text).ToList();
+    }
 
     private Task<MainForm> Opened() => Reload(new MainForm(server.Settings));
 
@@ -486,7 +519,7 @@ public class ContactsTests(ServerFixture server)
     private sealed class OwnServer : IDisposable
     {
         private readonly Process _process;
-        public string File { get; } = Path.Combine(Path.GetTempPath(), "mitera-erp-" + Guid.NewGuid().ToString("N") + ".json");
+        public string File { get; } = Path.Combine(Path.GetTempPath(), "desktop-erp-" + Guid.NewGuid().ToString("N") + ".json");
         public ClientSettings Settings { get; }
         public Api Api => new(Settings);
 

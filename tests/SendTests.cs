@@ -245,12 +245,14 @@ public class SendTests(ServerFixture server)
         var (to, subject, file) = await EmailReady(form, 3000);
         Ui.Call(form, "ShowAttachments");
         Assert.Equal(L.F("{0} file(s), {1} of {2}", 1, Size(form, 3000), Size(form, 2_800_000)), Text(form, "_attachInfo"));
+        await Ui.CallAsync(form, "ReloadContacts");   // the names of the numbers, contacts without a mobile among them
         Box(form, "_number").Text = to;
+        Assert.Equal("", Text(form, "_numberName"));   // an address is no known number
         await Click(person, Get<Button>(form, "_send"), 2);
         Assert.Equal([L.F("Send this email to {0}?\n\nSubject: {1}", to, subject) + "\n" + L.F("Attachments: {0}", Path.GetFileName(file)),
             L.T("Queued. It appears in the Outbox once Microsoft 365 accepts it.")], person.Said);
         var detail = await Campaign(c => c.Channel == "email" && c.Text == subject);
-        Assert.Equal(to, detail.Recipients.Single().Number);
+        Assert.Equal((to, ""), (detail.Recipients.Single().Number, detail.Recipients.Single().Name));
         Assert.Equal([new CampaignFile(Path.GetFileName(file), 3000)], detail.Files!);
         Assert.Equal(("", 0), (Box(form, "_subject").Text, Attachments(form).Count));
     });
@@ -335,10 +337,29 @@ public class SendTests(ServerFixture server)
         Assert.Equal([L.T("Enter a Greek mobile (69…)."), L.F("The test was sent to {0}, with the fields of {1}. It appears in the Outbox.", target, customer.Name)], person.Said);
         var sent = (await Campaign(c => c.Text == merged)).Recipients.Single();
         Assert.Equal((target, L.F("Test – {0}", customer.Name)), (sent.Number, sent.Name));
-        var prefilled = "";
-        person.Act(dialog => { prefilled = All(dialog).OfType<TextBox>().Last().Text; dialog.Close(); return Task.CompletedTask; });
+        var prefilled = ("", true);
+        person.Act(dialog =>
+        {
+            var box = All(dialog).OfType<TextBox>().Last();
+            prefilled = (box.Text, box.Controls.OfType<Label>().Single().Visible);
+            dialog.Close();
+            return Task.CompletedTask;
+        });
         await Ui.CallAsync(form, "ShowTestSend");
-        Assert.Equal(target, prefilled);   // the next test send starts from the last target
+        Assert.Equal((target, false), prefilled);   // the next test send starts from the last target, with no hint over it
+        var (to, subject, _) = await EmailReady(form, 10);
+        person.Act(async dialog =>
+        {
+            var boxes = All(dialog).OfType<TextBox>().ToList();
+            await Until(() => boxes[0].Text.Length > 0);   // the first match is shown on opening
+            boxes[2].Text = to;
+            await Press(person, dialog, "Send test", 3);
+            dialog.Close();
+        });
+        await Ui.CallAsync(form, "ShowTestSend");
+        await Until(async () => (await api.Messages(0)).Any(m => m.Text == subject));   // sent
+        var email = (await api.Messages(0)).Single(m => m.Text == subject);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches((await api.MessageContent(email.Id)).Html, "ΔΙΑΓΡΑΦΗ"));   // the preview's unsubscribe line, once
     });
 
     [Fact]

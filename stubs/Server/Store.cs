@@ -212,9 +212,11 @@ public static class S
             ? (html ? WebUtility.HtmlEncode(s) : s) : m.Value);
     }
 
-    /// <summary>The email as one recipient gets it: merged, with the unsubscribe line at the foot.</summary>
-    public static string EmailHtml(string html, Contact? c, string name, string to) => Merge(html, c, name, to, true)
-        + $"<p style=\"font-size:12px;color:#777\">{WebUtility.HtmlEncode(Email.Company)} · Για να μη λαμβάνετε άλλα email, απαντήστε «ΔΙΑΓΡΑΦΗ».</p>";
+    /// <summary>The email as one recipient gets it: merged, with the unsubscribe line at the foot (once: a preview's HTML has it).</summary>
+    public static string EmailHtml(string html, Contact? c, string name, string to) =>
+        Merge(html, c, name, to, true) is var merged && merged.EndsWith(Foot) ? merged : merged + Foot;
+
+    private static string Foot => $"<p style=\"font-size:12px;color:#777\">{WebUtility.HtmlEncode(Email.Company)} · Για να μη λαμβάνετε άλλα email, απαντήστε «ΔΙΑΓΡΑΦΗ».</p>";
 
     // ---- campaigns and the messages they become ---------------------------------------------
     /// <summary>Groups, filter and list into one recipient per number (or address); contacts no longer active skipped.</summary>
@@ -331,7 +333,7 @@ public static class S
         : Email.Tenant.Length == 0 || Email.ClientId.Length == 0 || EmailSecret.Length == 0
             ? "The Microsoft 365 app (tenant, client_id, client_secret) is not set up yet." : "";
 
-    /// <summary>The newest installer in the folder, by the version in its name (MiteRa-Desktop-1.1.0.msi).</summary>
+    /// <summary>The newest installer in the folder, by the version in its name (Desktop-1.1.0.msi).</summary>
     public static (Version Version, FileInfo File)? Installer() => !Directory.Exists(Installers) ? null
         : new DirectoryInfo(Installers).GetFiles("*.msi")
             .Select(f => (m: Regex.Match(f.Name, @"(\d+(?:\.\d+){1,3})\.msi$", RegexOptions.IgnoreCase), f))
