@@ -12,7 +12,7 @@ public sealed class ServerFixture : IDisposable
     public const string Key = "test-key";
     private readonly Process _server;
     public string Url { get; }
-    public string Mail { get; } = Path.Combine(Path.GetTempPath(), "mitera-mail-" + Guid.NewGuid().ToString("N"));
+    public string Mail { get; } = Path.Combine(Path.GetTempPath(), "desktop-mail-" + Guid.NewGuid().ToString("N"));
 
     public ServerFixture()
     {
@@ -39,7 +39,7 @@ public sealed class ServerCollection : ICollectionFixture<ServerFixture>;
 /// <summary>Points the program's settings folder at a fresh temporary one for one test.</summary>
 public sealed class TempConfig : IDisposable
 {
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "mitera-config-" + Guid.NewGuid().ToString("N"));
+    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "desktop-config-" + Guid.NewGuid().ToString("N"));
     public TempConfig() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
     public void Dispose() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
 }

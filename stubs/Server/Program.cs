@@ -1,4 +1,4 @@
-// Stand-in for the MiteRa HTTP server that src/Api.cs talks to: every path, body and reply of Api, state in memory.
+// Stand-in for the HTTP server that src/Api.cs talks to: every path, body and reply of Api, state in memory.
 // Start: dotnet run --project stubs/Server -- --key SECRET [--urls http://127.0.0.1:5091] [--mail DIR] [--erp FILE] [--installers DIR]
 using System.Text.Json;
 using MiteRa.Desktop;
@@ -14,7 +14,7 @@ builder.Services.AddHostedService<Mail>();
 var app = builder.Build();
 var root = AppContext.BaseDirectory;   // the build copies erp-export.json and installers/ there
 ErpFile = Path.GetFullPath(cfg["erp"] ?? Path.Combine(root, "erp-export.json"));
-MailDir = Path.GetFullPath(cfg["mail"] ?? Path.Combine(Path.GetTempPath(), "mitera-mail"));
+MailDir = Path.GetFullPath(cfg["mail"] ?? Path.Combine(Path.GetTempPath(), "server-mail"));
 Installers = Path.GetFullPath(cfg["installers"] ?? Path.Combine(root, "installers"));
 Directory.CreateDirectory(MailDir);
 Log(null, "server.start", "service started");
@@ -353,7 +353,7 @@ app.MapPost("/api/settings/email/test", (HttpContext x, ToBody b) =>
     var to = Trim(b.To);
     if (EmailProblem() is { Length: > 0 } problem) return new TestResult(false, problem);
     if (!LooksLikeEmail(to)) return new TestResult(false, "Not a valid email address.");
-    Mail.Write(to, "", "MiteRa – δοκιμαστικό email", "<p>Δοκιμαστικό μήνυμα από το MiteRa.</p>", []);
+    Mail.Write(to, "", "Δοκιμαστικό email", "<p>Δοκιμαστικό μήνυμα από το πρόγραμμα.</p>", []);
     Log(x, "settings.email", $"test to {to}");
     return new TestResult(true, $"Sent from {Email.From} to {to}.");
 });
