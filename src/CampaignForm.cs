@@ -113,6 +113,9 @@ public sealed class CampaignForm : Form
         try
         {
             _data = await _api.CampaignDetail(_id);
+            // Closed while the server answered: the disposed timer is left off.
+            if (IsDisposed)
+                return;
             Display(_data);
             // Polling stops once nothing is pending. A later Refresh or cancel turns it back on if
             // something is still pending then.

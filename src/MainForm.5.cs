@@ -457,6 +457,8 @@ public sealed partial class MainForm : Form
         if (_groups.Count > 0) menu.Items.Add(new ToolStripSeparator());
         // Creating a group hands it to act too, so the contacts are added to the new group.
         menu.Items.Add(L.T("New group…"), null, NewGroupClick(act));
+        // Disposed once closed, after the clicked item's handler has run.
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         menu.Show(anchor, new Point(0, anchor.Height));
     }
 

@@ -89,7 +89,6 @@ public sealed partial class MainForm
         list.DoubleClick += (_, _) => Choose();
 
         Button delete = FormButton(L.T("Delete"), 560, 412);
-        delete.Visible = false;
         delete.Click += async (_, _) => await Run(async () =>
         {
             EmailTemplateInfo? template = Selected<EmailTemplateInfo>(list);
@@ -114,6 +113,37 @@ public sealed partial class MainForm
 
         // Awaited before ShowDialog, so the list is already filled when the dialog appears.
         await Run(Reload);
-        form.ShowDialog(this);
+        if (form.ShowDialog(this) != DialogResult.OK || chosen is null)
+        {
+            return;
+        }
+
+        // The chosen template is loaded into the Email tab to be edited: its subject, message and
+        // attachments, which are written to a folder of their own.
+        bool dirty = _subject.Text.Trim().Length > 0 || _attachments.Count > 0 || !await _editor.IsEmptyAsync();
+        if (dirty && !Confirm(L.F("Replace the subject, the message and the attachments with the template «{0}»?", chosen.Name)))
+        {
+            return;
+        }
+        EmailTemplate template = (await _api.Template(chosen.Id))!;
+        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MiteRa", "templates", template.Id.ToString());
+        if (Directory.Exists(dir))
+        {
+            Directory.Delete(dir, true);
+        }
+        Directory.CreateDirectory(dir);
+        _attachments.Clear();
+        foreach (EmailFile file in template.Files)
+        {
+            string path = Path.Combine(dir, Path.GetFileName(file.FileName));
+            byte[] bytes = Convert.FromBase64String(file.Data);
+            File.WriteAllBytes(path, bytes);
+            _attachments.Add((path, bytes.LongLength));
+        }
+        ShowAttachments();
+        _subject.Text = template.Subject;
+        await _editor.SetHtmlAsync(template.Html);
+        _templateName = template.Name;
+        _templateInfo.Text = L.F("from the template «{0}»", template.Name);
     }
 }

@@ -73,25 +73,29 @@ public sealed partial class MainForm
                 FormBorderStyle = FormBorderStyle.FixedDialog,
                 MaximizeBox = false,
                 MinimizeBox = false,
-                ClientSize = new System.Drawing.Size(501, 146),
+                ClientSize = new System.Drawing.Size(501, 246),
                 Icon = Icon,
             };
+            // Several lines: Enter starts a new line instead of pressing Save.
             TextBox input = new()
             {
                 Location = new System.Drawing.Point(12, 34),
-                Size = new System.Drawing.Size(475, 27),
+                Size = new System.Drawing.Size(475, 127),
                 Font = Font,
+                Multiline = true,
+                AcceptsReturn = true,
+                ScrollBars = ScrollBars.Vertical,
             };
-            Button save = FormButton(L.T("Save"), 258, 102);
+            Button save = FormButton(L.T("Save"), 258, 202);
             save.DialogResult = DialogResult.OK;
-            Button cancel = FormButton(L.T("Cancel"), 349, 102);
+            Button cancel = FormButton(L.T("Cancel"), 349, 202);
             cancel.DialogResult = DialogResult.Cancel;
             add.AcceptButton = save;
             add.CancelButton = cancel;
             add.Controls.AddRange([
                 FormLabel(L.T("e-mail address — one per line:"), 12, 12, 475),
                 input,
-                FormLabel(L.T("Never sent to again, neither by bulk sends nor by test sends."), 12, 70, 475),
+                FormLabel(L.T("Never sent to again, neither by bulk sends nor by test sends."), 12, 170, 475),
                 save,
                 cancel,
             ]);

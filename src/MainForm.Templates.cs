@@ -106,6 +106,21 @@ public sealed partial class MainForm
 
         // Awaited before ShowDialog so the rows exist when the dialog is shown.
         await Run(ReloadSms);
-        form.ShowDialog(this);
+        if (form.ShowDialog(this) != DialogResult.OK || chosen is null)
+        {
+            return;
+        }
+
+        // The chosen template is put in the message to be edited, after asking when it would
+        // replace other text.
+        if (_text.Text.Trim().Length > 0 && _text.Text != chosen.Text
+            && !Confirm(L.F("Replace the message with the template «{0}»?", chosen.Name)))
+        {
+            return;
+        }
+        _text.Text = chosen.Text;
+        _smsTemplateName = chosen.Name;
+        _smsTemplateInfo.Text = L.F("from the template «{0}»", chosen.Name);
+        _text.Focus();
     }
 }

@@ -202,6 +202,13 @@ public class WindowTests(ServerFixture server)
         Ui.Get<TextBox>(form, "_search").Text = "μαρια";
         Assert.Equal("Μαρία Παπά", Assert.Single(list.Items.Cast<ListViewItem>()).SubItems[1].Text);
 
+        // Closed while a reload awaits the server: the timer stays off.
+        var closed = new CampaignForm(api, id, SystemIcons.Application);
+        var reload = Ui.CallAsync(closed, "Reload");
+        closed.Dispose();
+        await reload;
+        Assert.False(Ui.Get<Timer>(closed, "_timer").Enabled);
+
         var cancel = Ui.Get<Button>(form, "_cancel");
         var pending = Ui.Get<CampaignDetail>(form, "_data").Campaign.Pending;
         var said = await Answering(async _ => { cancel.PerformClick(); await Until(() => !cancel.Enabled); });
