@@ -6,7 +6,7 @@ public sealed partial class MainForm
     private TabPage BuildComposeTab()
     {
         var page = new TabPage(L.T("Send SMS / email"));
-        var handlers = new cp { aih = this };
+        var handlers = new ComposeHandlers { form = this };
 
         Label Lbl(string text) => new() { Text = L.T(text), AutoSize = true, MinimumSize = new Size(140, 0), Padding = new Padding(0, 6, 0, 0) };
         Button Btn(string text, EventHandler click)
@@ -189,7 +189,7 @@ public sealed partial class MainForm
             Owner = this,
             Host = new TextBox { Width = 300, Text = saved.Host },
             User = new TextBox { Width = 300, Text = saved.Username },
-            Pass = new TextBox { Width = 300, UseSystemPasswordChar = true, PlaceholderText = saved.PasswordSet ? L.T("saved (leave empty to keep it)") : "" },
+            Password = new TextBox { Width = 300, UseSystemPasswordChar = true, PlaceholderText = saved.PasswordSet ? L.T("saved (leave empty to keep it)") : "" },
         };
         using var form = new Form
         {
@@ -199,7 +199,7 @@ public sealed partial class MainForm
         var grid = FormGrid();
         Field(grid, "Modem address (IP):", gateway.Host);
         Field(grid, "User name:", gateway.User);
-        Field(grid, "Password:", gateway.Pass);
+        Field(grid, "Password:", gateway.Password);
         var needed = Prerequisites(L.T("What is needed:") + "\r\n"
             + L.T("• A Teltonika modem (e.g. TRB140) with a SIM card that has no PIN and an SMS plan.") + "\r\n"
             + L.T("• On the modem (RutOS 7): System → Administration → User settings, a user for the apps whose group may use only the SMS messages (the REST API).") + "\r\n"

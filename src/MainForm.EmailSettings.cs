@@ -88,18 +88,18 @@ public sealed partial class MainForm : Form
             UseSystemPasswordChar = true,
             PlaceholderText = L.T(settings.SecretSet ? "saved (leave empty to keep it)" : ""),
         };
-        dialog.Sent = new CheckBox { Text = L.T("Keep a copy in Sent Items"), AutoSize = true, Checked = settings.SaveToSent };
+        dialog.SaveToSent = new CheckBox { Text = L.T("Keep a copy in Sent Items"), AutoSize = true, Checked = settings.SaveToSent };
         Field(dialog.GraphPanel, "Tenant ID:", dialog.Tenant);
         Field(dialog.GraphPanel, "Client ID:", dialog.Client);
         Field(dialog.GraphPanel, "Client secret:", dialog.Secret);
-        Field(dialog.GraphPanel, "", dialog.Sent);
+        Field(dialog.GraphPanel, "", dialog.SaveToSent);
 
         dialog.SmtpPanel = FormGrid();
         dialog.Host = new TextBox { Width = 300, Text = settings.Host };
         dialog.Port = new TextBox { Width = 80, Text = settings.Port };
         dialog.Ssl = new CheckBox { Text = "TLS / SSL", AutoSize = true, Checked = settings.Ssl };
         dialog.User = new TextBox { Width = 300, Text = settings.User };
-        dialog.Pass = new TextBox
+        dialog.Password = new TextBox
         {
             Width = 300,
             UseSystemPasswordChar = true,
@@ -109,16 +109,16 @@ public sealed partial class MainForm : Form
         Field(dialog.SmtpPanel, "Port:", dialog.Port);
         Field(dialog.SmtpPanel, "", dialog.Ssl);
         Field(dialog.SmtpPanel, "User name:", dialog.User);
-        Field(dialog.SmtpPanel, "Password:", dialog.Pass);
+        Field(dialog.SmtpPanel, "Password:", dialog.Password);
 
-        dialog.PreM = L.T("What is needed for Microsoft 365:") + "\r\n"
+        dialog.MicrosoftPrerequisites = L.T("What is needed for Microsoft 365:") + "\r\n"
             + L.T("• A mailbox for the campaigns, e.g. a shared mailbox newsletter@your-company.gr.") + "\r\n"
             + L.T("• An app in Microsoft Entra with the Mail.Send permission (and Mail.ReadWrite, to read replies and «ΔΙΑΓΡΑΦΗ»), limited to that mailbox only.") + "\r\n"
             + L.T("• Its Tenant ID, Client ID and a Client secret, entered here. SYRALIO sets these up with a script run by a Microsoft 365 administrator.");
-        dialog.PreS = L.T("What is needed for SMTP:") + "\r\n"
+        dialog.SmtpPrerequisites = L.T("What is needed for SMTP:") + "\r\n"
             + L.T("• An email account with SMTP: server, port (587 with TLS or 465), user name and password.") + "\r\n"
             + L.T("• A provider that allows bulk sending. With SMTP the replies and «ΔΙΑΓΡΑΦΗ» are not read automatically.");
-        dialog.Pre = Prerequisites(dialog.PreM);
+        dialog.PrerequisitesBox = Prerequisites(dialog.MicrosoftPrerequisites);
 
         var bar = Bar();
         bar.Dock = DockStyle.Bottom;
@@ -144,7 +144,7 @@ public sealed partial class MainForm : Form
 
         // Docking is laid out from the last control in the collection backwards. The bar is added
         // last so it claims the bottom edge before the other controls are placed.
-        form.Controls.AddRange([dialog.SmtpPanel, dialog.GraphPanel, common, dialog.Pre, bar]);
+        form.Controls.AddRange([dialog.SmtpPanel, dialog.GraphPanel, common, dialog.PrerequisitesBox, bar]);
         form.CancelButton = close;
         dialog.ShowMode();
         Theme.Apply(form, DeviceDpi);

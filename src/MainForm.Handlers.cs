@@ -6,93 +6,93 @@ using Color = System.Drawing.Color;
 
 namespace MiteRa.Desktop;
 
-/// <summary>ERP contact table; import from purchases.</summary>
+/// <summary>The handlers of the Send tab's and the contacts' buttons.</summary>
 public sealed partial class MainForm : Form
 {
-    private sealed partial class cp
+    private sealed partial class ComposeHandlers
     {
         internal async void InsertPlaceholder(string text)
         {
             // When the subject box was the last one in use, the text replaces its current
             // selection and focus goes back to it. Otherwise the text goes into the editor.
-            if (aih._subjectLast)
+            if (form._subjectLast)
             {
-                aih._subject.SelectedText = text;
-                aih._subject.Focus();
+                form._subject.SelectedText = text;
+                form._subject.Focus();
                 return;
             }
 
-            await aih.Run(() => aih._editor.InsertTextAsync(text));
+            await form.Run(() => form._editor.InsertTextAsync(text));
         }
 
         internal async void OnShowTemplates(object? sender, EventArgs e)
         {
-            await aih.Run(aih.ShowSmsTemplates);
+            await form.Run(form.ShowSmsTemplates);
         }
 
         internal async void OnSaveTemplate(object? sender, EventArgs e)
         {
-            await aih.Run(aih.SaveSmsTemplate);
+            await form.Run(form.SaveSmsTemplate);
         }
 
         internal async void OnTestSend(object? sender, EventArgs e)
         {
-            await aih.Run(aih.ShowTestSend);
+            await form.Run(form.ShowTestSend);
         }
 
         internal async void OnSendNow(object? sender, EventArgs e)
         {
-            await aih.Run(aih.SendNow);
+            await form.Run(form.SendNow);
         }
     }
 
-    private sealed partial class cs
+    private sealed partial class ContactsHandlers
     {
         public MainForm form;
         public Button toGroup;
         public Button allToGroup;
 
-        internal async void OnImport(object a, EventArgs b)
+        internal async void OnImport(object sender, EventArgs e)
         {
             await form.Run(form.ImportContacts);
         }
 
-        internal async void OnAdd(object a, EventArgs b)
+        internal async void OnAdd(object sender, EventArgs e)
         {
             await form.Run(form.AddContact);
         }
 
-        internal void OnFilterChanged1(object a, EventArgs b)
+        internal void OnFilterChanged1(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal void OnFilterChanged2(object a, EventArgs b)
+        internal void OnFilterChanged2(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal void OnMoveToGroup(object a, EventArgs b)
+        internal void OnMoveToGroup(object sender, EventArgs e)
         {
             form.GroupMenu(toGroup, form.AddSelectedToGroup);
         }
 
-        internal void OnAllToGroup(object a, EventArgs b)
+        internal void OnAllToGroup(object sender, EventArgs e)
         {
             form.GroupMenu(allToGroup, form.AddFilteredToGroup);
         }
 
-        internal async void OnShowPurchases(object a, EventArgs b)
+        internal async void OnShowPurchases(object sender, EventArgs e)
         {
             await form.Run(form.ShowPurchases);
         }
 
-        internal async void OnShowMessages(object a, EventArgs b)
+        internal async void OnShowMessages(object sender, EventArgs e)
         {
             await form.Run(form.ShowContactMessages);
         }
 
-        internal void OnResetFilters(object a, EventArgs b)
+        internal void OnResetFilters(object sender, EventArgs e)
         {
             // The flag stays raised while every filter control below is reset and is lowered just
             // before the single Requery call. Keep any new control reset between the two
@@ -120,91 +120,91 @@ public sealed partial class MainForm : Form
             form.Requery();
         }
 
-        internal void OnFilterChanged3(object a, EventArgs b)
+        internal void OnFilterChanged3(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal void OnFilterChanged4(object a, EventArgs b)
+        internal void OnFilterChanged4(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal void OnFilterChanged5(object a, EventArgs b)
+        internal void OnFilterChanged5(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal void OnFilterChanged6(object a, EventArgs b)
+        internal void OnFilterChanged6(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal void OnFilterChanged7(object a, EventArgs b)
+        internal void OnFilterChanged7(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal void OnFilterChanged8(object a, EventArgs b)
+        internal void OnFilterChanged8(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal async void OnReloadFacets1(object a, EventArgs b)
+        internal async void OnReloadFacets1(object sender, EventArgs e)
         {
             await form.Run(() => form.ReloadPurchaseFacets(true));
         }
 
-        internal async void OnReloadFacets2(object a, EventArgs b)
+        internal async void OnReloadFacets2(object sender, EventArgs e)
         {
             await form.Run(() => form.ReloadPurchaseFacets(true));
         }
 
-        internal void OnFilterChanged9(object a, EventArgs b)
+        internal void OnFilterChanged9(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal void OnFilterChanged10(object a, EventArgs b)
+        internal void OnFilterChanged10(object sender, EventArgs e)
         {
             form.Requery();
         }
 
-        internal void OnRetrieveContact(object a, System.Windows.Forms.RetrieveVirtualItemEventArgs e)
+        internal void OnRetrieveContact(object sender, RetrieveVirtualItemEventArgs e)
         {
             // In virtual mode the list asks for each row as it is shown, and Item must be set to a
             // non-null item.
             e.Item = form.ContactItem(e.ItemIndex);
         }
 
-        internal void OnContactSelectionChanged(object a, EventArgs b)
+        internal void OnContactSelectionChanged(object sender, EventArgs e)
         {
             form.UpdateContactFooter();
         }
 
-        internal void OnContactColumnClick(object a, System.Windows.Forms.ColumnClickEventArgs e)
+        internal void OnContactColumnClick(object sender, ColumnClickEventArgs e)
         {
-            MainForm.ct b = new MainForm.ct();
-            b.alg = this;
+            ColumnSort sort = new ColumnSort();
+            sort.handlers = this;
             // Columns at or beyond ContactSortKeys.Length have no sort key, so a click on them is
             // ignored.
-            if (e.Column >= MainForm.ContactSortKeys.Length)
+            if (e.Column >= ContactSortKeys.Length)
             {
                 return;
             }
 
-            b.column = e.Column;
+            sort.column = e.Column;
             // BeginInvoke queues the sort on the UI thread, so it runs only after this click event
             // has returned.
-            form.BeginInvoke(new Action(b.alh));
+            form.BeginInvoke(new Action(sort.Sort));
         }
 
-        internal void OnContactRangeSelected(object a, System.Windows.Forms.ListViewVirtualItemsSelectionRangeChangedEventArgs b)
+        internal void OnContactRangeSelected(object sender, ListViewVirtualItemsSelectionRangeChangedEventArgs e)
         {
             form.UpdateContactFooter();
         }
 
-        internal async void OnFirstPage(object a, EventArgs b)
+        internal async void OnFirstPage(object sender, EventArgs e)
         {
             await form.GoToPage(0);
         }
@@ -213,17 +213,17 @@ public sealed partial class MainForm : Form
         /// The index passed on can be -1 when already on the first page; the same holds past the
         /// last page for Next.
         /// </summary>
-        internal async void OnPreviousPage(object a, EventArgs b)
+        internal async void OnPreviousPage(object sender, EventArgs e)
         {
             await form.GoToPage(form._cPageIndex - 1);
         }
 
-        internal async void OnNextPage(object a, EventArgs b)
+        internal async void OnNextPage(object sender, EventArgs e)
         {
             await form.GoToPage(form._cPageIndex + 1);
         }
 
-        internal async void OnPageBoxChanged(object a, EventArgs b)
+        internal async void OnPageBoxChanged(object sender, EventArgs e)
         {
             // While _cPaging is set, a change to the page box starts no page load.
             if (!form._cPaging)

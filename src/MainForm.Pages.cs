@@ -14,9 +14,9 @@ public sealed partial class MainForm
         public bool Email;
         public Func<Task> Load = null!;
 
-        internal async void SendClick(object? a, EventArgs b) => await Owner.Run(Send);
+        internal async void SendClick(object? sender, EventArgs e) => await Owner.Run(Send);
 
-        internal async void Opened(object? a, EventArgs b)
+        internal async void Opened(object? sender, EventArgs e)
         {
             // The number is preferred over the name whenever the contact has one.
             if (Start != null) Search.Text = Start.Number.Length > 0 ? Start.Number : Start.Name;
@@ -43,7 +43,7 @@ public sealed partial class MainForm
                 // Every attachment path is read in full and encoded on each send. A file that
                 // can't be read throws here, before anything is sent.
                 List<EmailFile> files = Owner._attachments
-                    .Select(f => new EmailFile(Path.GetFileName(f.Item1), MimeType(f.Item1), Convert.ToBase64String(File.ReadAllBytes(f.Item1))))
+                    .Select(f => new EmailFile(Path.GetFileName(f.Path), MimeType(f.Path), Convert.ToBase64String(File.ReadAllBytes(f.Path))))
                     .ToList();
                 await Owner._api.SendEmail(L.F("Test – {0}", Who.Name), Current.Subject, Current.Html, to, null, null, null, files, null, null);
             }
@@ -72,9 +72,9 @@ public sealed partial class MainForm
         public MainForm Owner = null!;
         public TextBox Host = null!;
         public TextBox User = null!;
-        public TextBox Pass = null!;
+        public TextBox Password = null!;
 
-        internal async void SaveClick(object? a, EventArgs b) => await Owner.Run(SaveAndTest);
+        internal async void SaveClick(object? sender, EventArgs e) => await Owner.Run(SaveAndTest);
 
         /// <summary>
         /// Saving comes before the test so the server tries the values just entered.
@@ -82,7 +82,7 @@ public sealed partial class MainForm
         internal async Task SaveAndTest()
         {
             // An empty password keeps the one the server already has.
-            await Owner._api.SaveGatewaySettings(Host.Text.Trim(), User.Text.Trim(), Pass.Text.Length > 0 ? Pass.Text : null);
+            await Owner._api.SaveGatewaySettings(Host.Text.Trim(), User.Text.Trim(), Password.Text.Length > 0 ? Password.Text : null);
             TestResult result = await Owner._api.TestGateway();
             Owner.Info(L.Server(result.Message));
         }
@@ -96,21 +96,21 @@ public sealed partial class MainForm
         public RadioButton M365 = null!;
         public TableLayoutPanel SmtpPanel = null!;
         public RadioButton Smtp = null!;
-        public Label Pre = null!;
-        public string PreM = "";
-        public string PreS = "";
+        public Label PrerequisitesBox = null!;
+        public string MicrosoftPrerequisites = "";
+        public string SmtpPrerequisites = "";
         public TextBox From = null!;
         public TextBox FromName = null!;
         public TextBox Company = null!;
         public TextBox Tenant = null!;
         public TextBox Client = null!;
         public TextBox Secret = null!;
-        public CheckBox Sent = null!;
+        public CheckBox SaveToSent = null!;
         public TextBox Host = null!;
         public TextBox Port = null!;
         public CheckBox Ssl = null!;
         public TextBox User = null!;
-        public TextBox Pass = null!;
+        public TextBox Password = null!;
         public TextBox TestTo = null!;
 
         internal void ShowMode()
@@ -118,10 +118,10 @@ public sealed partial class MainForm
             GraphPanel.Visible = M365.Checked;
             SmtpPanel.Visible = Smtp.Checked;
             // The label text follows the chosen mode, the same way the two panels do.
-            Pre.Text = M365.Checked ? PreM : PreS;
+            PrerequisitesBox.Text = M365.Checked ? MicrosoftPrerequisites : SmtpPrerequisites;
         }
 
-        internal void ModeChanged(object? a, EventArgs b) => ShowMode();
+        internal void ModeChanged(object? sender, EventArgs e) => ShowMode();
 
         internal async Task Save()
         {
@@ -135,16 +135,16 @@ public sealed partial class MainForm
                 ClientId = Client.Text.Trim(),
                 // Empty secrets keep the ones the server already has.
                 ClientSecret = Secret.Text.Length > 0 ? Secret.Text : null,
-                SaveToSent = Sent.Checked,
+                SaveToSent = SaveToSent.Checked,
                 Host = Host.Text.Trim(),
                 Port = int.TryParse(Port.Text.Trim(), out int port) ? port : 587,
                 Ssl = Ssl.Checked,
                 User = User.Text.Trim(),
-                Password = Pass.Text.Length > 0 ? Pass.Text : null,
+                Password = Password.Text.Length > 0 ? Password.Text : null,
             });
         }
 
-        internal async void SaveClick(object? a, EventArgs b) => await Owner.Run(SaveAndReport);
+        internal async void SaveClick(object? sender, EventArgs e) => await Owner.Run(SaveAndReport);
 
         internal async Task SaveAndReport()
         {
@@ -152,7 +152,7 @@ public sealed partial class MainForm
             Owner.Info(L.T("The email settings were saved on the server."));
         }
 
-        internal async void TestClick(object? a, EventArgs b) => await Owner.Run(SaveAndTest);
+        internal async void TestClick(object? sender, EventArgs e) => await Owner.Run(SaveAndTest);
 
         /// <summary>
         /// The address is checked before saving, so a bad address leaves the server settings
