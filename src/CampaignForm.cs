@@ -11,8 +11,8 @@ namespace MiteRa.Desktop;
 
 public sealed class CampaignForm : Form
 {
-    private static readonly Color Bad = Color.FromArgb(198, 40, 40);
-    private static readonly Color Accent = Color.FromArgb(0, 121, 107);
+    private static readonly Color Bad = Theme.DotBad;
+    private static readonly Color Accent = Theme.Brand;
 
     private readonly Api _api;
     private readonly long _id;

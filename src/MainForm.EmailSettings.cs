@@ -17,13 +17,13 @@ public sealed partial class MainForm : Form
         .OfType<AssemblyInformationalVersionAttribute>()
         .FirstOrDefault()?.InformationalVersion ?? "?").Split('+')[0];
 
-    private static readonly Color Ok = Color.FromArgb(46, 125, 50);
+    private static readonly Color Ok = Theme.DotOk;
 
-    private static readonly Color Bad = Color.FromArgb(198, 40, 40);
+    private static readonly Color Bad = Theme.DotBad;
 
-    private static readonly Color Warn = Color.FromArgb(249, 168, 37);
+    private static readonly Color Warn = Theme.DotWarn;
 
-    private static readonly Color Accent = Color.FromArgb(0, 121, 107);
+    private static readonly Color Accent = Theme.Brand;
 
     private static readonly Icon TrayIcon = MakeTrayIcon(0);
 
