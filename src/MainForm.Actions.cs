@@ -168,15 +168,15 @@ public sealed partial class MainForm : Form
     /// <summary>Adds a contact by hand.</summary>
     private async Task AddContact()
     {
-        var raw = Prompt(L.T("Add contact"),
+        var rawNumber = Prompt(L.T("Add contact"),
             L.T("Mobile number (69…), empty for an email-only contact:"), "");
         // A null from Prompt means the dialog was cancelled, which aborts. An empty entry means an
         // email-only contact.
-        if (raw is null) return;
+        if (rawNumber is null) return;
         string? number = null;
-        if (raw.Trim().Length > 0)
+        if (rawNumber.Trim().Length > 0)
         {
-            number = Normalize(raw);
+            number = Normalize(rawNumber);
             if (number is null)
             {
                 Info(L.T("Enter a Greek mobile number (69…)."));
@@ -201,15 +201,15 @@ public sealed partial class MainForm : Form
                 return;
             }
         }
-        var raw2 = Prompt(L.T("Add contact"), L.T("Email (optional):"), "");
-        if (raw2 is null) return;
-        raw2 = raw2.Trim();
-        if (number is null && raw2.Length == 0)
+        var rawEmail = Prompt(L.T("Add contact"), L.T("Email (optional):"), "");
+        if (rawEmail is null) return;
+        rawEmail = rawEmail.Trim();
+        if (number is null && rawEmail.Length == 0)
         {
             Info(L.T("Enter a mobile (69…) or an email address."));
             return;
         }
-        if (raw2.Length > 0 && !LooksLikeEmail(raw2))
+        if (rawEmail.Length > 0 && !LooksLikeEmail(rawEmail))
         {
             Info(L.T("Enter an email address."));
             return;
@@ -217,9 +217,9 @@ public sealed partial class MainForm : Form
         // Cancelling the name prompt still adds the contact, with an empty name, unlike in
         // EditContact.
         var name = Prompt(L.T("Add contact"), L.T("Name:"), "") ?? "";
-        await _api.AddContact(number, name, raw2.Length > 0 ? raw2 : null);
+        await _api.AddContact(number, name, rawEmail.Length > 0 ? rawEmail : null);
         // An email-only contact is found by its address, because it has no mobile to search on.
-        ShowContact(number ?? raw2);
+        ShowContact(number ?? rawEmail);
     }
 
     /// <summary>Clears the contact filters and searches for that mobile or email.</summary>

@@ -27,10 +27,10 @@ public sealed partial class MainForm : Form
         int count;
         if (_toOne.Checked)
         {
-            var goTo = _number.Text.Trim();
-            if (!LooksLikeEmail(goTo)) { Info(L.T("Enter an email address.")); return; }
-            if (!Confirm(L.F("Send this email to {0}?\n\nSubject: {1}", goTo, subject) + attachedNote)) return;
-            count = await _api.SendEmail(name.Length > 0 ? name : null, subject, html, goTo, _numberName.Text, null, null, files);
+            var to = _number.Text.Trim();
+            if (!LooksLikeEmail(to)) { Info(L.T("Enter an email address.")); return; }
+            if (!Confirm(L.F("Send this email to {0}?\n\nSubject: {1}", to, subject) + attachedNote)) return;
+            count = await _api.SendEmail(name.Length > 0 ? name : null, subject, html, to, _numberName.Text, null, null, files);
             Info(L.T("Queued. It appears in the Outbox once Microsoft 365 accepts it."));
         }
         else

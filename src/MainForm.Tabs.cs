@@ -1,8 +1,3 @@
-
-using Mammoth;
-
-using Microsoft.Web.WebView2.WinForms;
-
 namespace MiteRa.Desktop;
 
 /// <summary>
@@ -127,7 +122,7 @@ public sealed partial class MainForm : Form
         foreach (DateTimePicker dp in DateBoxes)
             dp.ValueChanged += async (_, _) => await ReloadContacts();
         // Besides the contact reload wired through FilterBoxes, these two also call
-        // LoadPurchaseItems.
+        // ReloadPurchaseFacets.
         _pFamily.Changed += async (_, _) => await ReloadPurchaseFacets(true);
         _pSubfamily.Changed += async (_, _) => await ReloadPurchaseFacets(true);
 
@@ -211,7 +206,7 @@ public sealed partial class MainForm : Form
         paging.Controls.AddRange([_cFooter, _cFirst, _cPrev, new Label { Text = L.T("Page"), AutoSize = true, Padding = new Padding(6, 7, 0, 0) },
             _cPageBox, _cPageOf, _cNext, _cLast]);
 
-        // _cPage is zero-based, so the last page is _cPages - 1.
+        // _cPageIndex is zero-based, so the last page is PageCount - 1.
         _cFirst.Click += async (_, _) => { _cPageIndex = 0; await ReloadContacts(); };
         _cPrev.Click += async (_, _) => { _cPageIndex--; await ReloadContacts(); };
         _cNext.Click += async (_, _) => { _cPageIndex++; await ReloadContacts(); };
@@ -219,7 +214,7 @@ public sealed partial class MainForm : Form
 
         _cPageBox.ValueChanged += async (_, _) =>
         {
-            // The box shows a one-based page while _cPage is zero-based. When the page changes
+            // The box shows a one-based page while _cPageIndex is zero-based. When the page changes
             // elsewhere and the box is set to match, the values agree and no second reload starts.
             if ((int)_cPageBox.Value != _cPageIndex + 1)
                 await GoToPage((int)_cPageBox.Value - 1);
