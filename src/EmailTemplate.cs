@@ -2,5 +2,5 @@ using System.Collections.Generic;
 
 namespace MiteRa.Desktop;
 
-/// <summary>Email-mall üzrə bir şablon.</summary>
+/// <summary>One email template.</summary>
 public sealed record EmailTemplate(long Id, string Name, string Subject, string Html, List<EmailFile> Files);

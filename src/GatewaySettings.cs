@@ -1,6 +1,6 @@
 namespace MiteRa.Desktop;
 
 /// <summary>
-/// Telefon gateway-i üzrə cari SMS ayarı (şifrəsiz; yalnız <paramref name="PasswordSet"/> bayrağı ilə).
+/// The SMS gateway's current settings, without the password: only the <paramref name="PasswordSet"/> flag.
 /// </summary>
 public sealed record GatewaySettings(string Host, string Username, bool PasswordSet);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace MiteRa.Desktop;
 
 /// <summary>
-/// SMS/Email log-unun məzmun sütunları.
+/// The full content of one SMS or email of the log.
 /// </summary>
 public sealed record MessageContent(
     long Id,

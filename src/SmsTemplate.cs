@@ -1,4 +1,4 @@
 namespace MiteRa.Desktop;
 
-/// <summary>SMS-mall üzrə bir şablon.</summary>
+/// <summary>One SMS template.</summary>
 public sealed record SmsTemplate(long Id, string Name, string Text, string Updated, string UpdatedBy);
