@@ -11,7 +11,7 @@ using Step = System.Func<System.Windows.Forms.Form, bool>;
 
 namespace MiteRa.Tests;
 
-// J17–J25: contacts and their filters, the ERP import, manual contacts, a contact's purchases and messages,
+// Contacts and their filters, the ERP import, manual contacts, a contact's purchases and messages,
 // email unsubscribes, groups, and the filter as a campaign target; each through the window's own code on Xvfb.
 [Collection("server")]
 public class ContactsTests(ServerFixture server)

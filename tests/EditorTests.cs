@@ -10,7 +10,7 @@ using Control = System.Windows.Forms.Control;
 
 namespace MiteRa.Tests;
 
-// J13, J15: the email editor, and a Word document imported as the email body.
+// The email editor, and a Word document imported as the email body.
 [Collection("server")]
 public class EditorTests(ServerFixture server)
 {

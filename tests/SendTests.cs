@@ -6,7 +6,7 @@ using Control = System.Windows.Forms.Control;
 
 namespace MiteRa.Tests;
 
-// J3, J4, J7–J12, J14, J16, J24: the Send tab, its dialogs, and the rules they rest on.
+// The Send tab, its dialogs, and the rules they rest on.
 [Collection("server")]
 public class SendTests(ServerFixture server)
 {

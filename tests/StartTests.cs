@@ -2,7 +2,7 @@ using MiteRa.Desktop;
 
 namespace MiteRa.Tests;
 
-// J1, J2, J31: the start's settings, the server address and key, the two languages.
+// The start's settings, the server address and key, the two languages.
 [Collection("server")]
 public class StartTests(ServerFixture server)
 {

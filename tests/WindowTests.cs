@@ -9,7 +9,7 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace MiteRa.Tests;
 
-// J1, J5, J6, J26–J30: the main window's start, Inbox, Outbox, Campaigns, a campaign's details, the Log, the tray
+// The main window's start, Inbox, Outbox, Campaigns, a campaign's details, the Log, the tray
 // and the desktop update, each through the window's own code on Xvfb.
 [Collection("server")]
 public class WindowTests(ServerFixture server)
