@@ -162,7 +162,7 @@ public sealed partial class MainForm
     }
 
     // --------------------------------------------------------------------
-    // Τα δεδομένα
+    // The data
 
     private async Task ReloadContacts()
     {
@@ -175,7 +175,7 @@ public sealed partial class MainForm
         // (2,499)/1,000 = 2, the third page, rows 2,001–2,500; a total of 0 gives the first.
         if (page.Items.Count == 0 && _cPageIndex > 0)
         {
-            // Στένεψε το αποτέλεσμα και έμεινε πίσω από τους πρώτους· γύρισε στην τελευταία σελίδα.
+            // The result narrowed and the page fell past its end: back to the last page.
             _cPageIndex = (page.Total - 1) / _cPageSize;
             page = await _api.Contacts(filter, _cPageSize, _cPageIndex * _cPageSize, sort, _cSortDesc);
         }
@@ -228,7 +228,7 @@ public sealed partial class MainForm
 
     private ListViewItem ContactItem(int index)
     {
-        if (index >= _contactRows.Count)                 // ήρθε η φόρτωση νέας σελίδας: δείξε το κενό
+        if (index >= _contactRows.Count)                 // a new page is loading: show a blank row
             return new ListViewItem(Enumerable.Repeat("", _contacts.Columns.Count).ToArray());
         var c = _contactRows[index];
         var item = new ListViewItem(new[]
@@ -321,7 +321,7 @@ public sealed partial class MainForm
         _campaigns.EndUpdate();
     }
 
-    /// <summary>Γράφει νέο μήνυμα σε συγκεκριμένο αριθμό και πάει στο μεγάλο πεδίο κειμένου.</summary>
+    /// <summary>Starts a new message to the given number and moves to the large text box.</summary>
     private void StartCompose(string number)
     {
         _chSms.Checked = true;
@@ -337,7 +337,7 @@ public sealed partial class MainForm
         StartCompose(m.Number);
     }
 
-    /// <summary>Ίδιο με το StartCompose, αλλά για email: διεύθυνση + όνομα στα ίδια πεδία.</summary>
+    /// <summary>The same as StartCompose, for email: the address and the name in the same fields.</summary>
     private void StartEmail(string address, string name)
     {
         _chEmail.Checked = true;
